@@ -1,0 +1,53 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using HsuPortSetup;
+using Xunit;
+
+// Die Fälle teilen sich die Registry, das Protokoll und die Prozessliste: einer nach dem anderen.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace HsuPortSetup.Tests
+{
+    /// <summary>Startet die gebauten Setups so, wie ein Nutzer sie startet: <c>mono HSU-Port-Setup.exe …</c>.</summary>
+    internal static class Setup
+    {
+        /// <summary>Das Setup mit eingebettetem HSU-Port.zip; daneben liegen web/ (mit paket.txt) und ohne/ (ohne Paket).</summary>
+        public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string Offline = Path.Combine(Bin, "HSU-Port-Setup.exe");
+
+        public static int Starten(string exe, string argumente, out string fehler)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + argumente)
+            {
+                UseShellExecute = false,
+                RedirectStandardError = true
+            };
+            using (Process setup = Process.Start(info))
+            {
+                fehler = setup.StandardError.ReadToEnd();
+                setup.WaitForExit();
+                return setup.ExitCode;
+            }
+        }
+
+        public static string NeuerOrdner()
+        {
+            string ordner = Path.Combine(Path.GetTempPath(), "hsu-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(ordner);
+            return ordner;
+        }
+
+        public static T Warten<T>(Func<T> wert) where T : class
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                T ergebnis = wert();
+                if (ergebnis != null) return ergebnis;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException();
+        }
+    }
+}
