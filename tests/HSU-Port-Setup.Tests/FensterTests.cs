@@ -34,6 +34,16 @@ namespace HsuPortSetup.Tests
             oberflaeche.Start();
             Form fenster = Setup.Warten(() => Application.OpenForms.Count > 0 && Application.OpenForms[0].IsHandleCreated ? Application.OpenForms[0] : null);
 
+            // Wie ein Nutzer: erst handeln, wenn der Assistent fertig aufgebaut ist und nichts mehr zu tun hat.
+            var ruhig = new ManualResetEventSlim();
+            Auf(fenster, () =>
+            {
+                System.EventHandler fertig = null;
+                fertig = (s, e) => { Application.Idle -= fertig; ruhig.Set(); };
+                Application.Idle += fertig;
+                return 0;
+            });
+            Assert.True(ruhig.Wait(10000));
             Button installieren = Auf(fenster, () => Alle<Button>(fenster).Single(b => b.Text == "Installieren"));
             Assert.False(Auf(fenster, () => installieren.Enabled));
             Auf(fenster, () =>
