@@ -13,8 +13,9 @@ namespace HsuPortSetup.Tests
     /// <summary>Startet die gebauten Setups so, wie ein Nutzer sie startet: <c>mono HSU-Port-Setup.exe …</c>.</summary>
     internal static class Setup
     {
-        /// <summary>Das Setup mit eingebettetem HSU-Port.zip; daneben liegen web/ (mit paket.txt) und ohne/ (ohne Paket).</summary>
+        /// <summary>Hier liegen auch web/ (Setup mit paket.txt) und ohne/ (Setup ohne Paket).</summary>
         public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        /// <summary>Das Setup mit eingebettetem HSU-Port.zip.</summary>
         public static readonly string Offline = Path.Combine(Bin, "HSU-Port-Setup.exe");
 
         public static int Starten(string exe, string argumente, out string fehler)
