@@ -67,6 +67,24 @@ namespace HsuPortSetup.Tests
         }
 
         [Fact]
+        public void ScheitertDerAustauschKommtDieAlteVersionZurueck()
+        {
+            // Ein _internal, das sich nicht verschieben lässt (unter Windows: eine gesperrte Datei darin). Verschieben
+            // in einen anderen Ordner braucht Schreibrecht auf den Ordner selbst; root verliert dafür dac_override.
+            string ordner = Path.Combine(Setup.NeuerOrdner(), "HSU-Port");
+            string alt = Path.Combine(ordner, "_internal");
+            Directory.CreateDirectory(alt);
+            File.WriteAllText(Path.Combine(ordner, "HSU-Port.exe"), "alt");
+            Process.Start("chmod", "555 \"" + alt + "\"").WaitForExit();
+
+            Assert.Equal(2, Setup.Starten(Setup.Offline, "--still --ziel \"" + ordner + "\" --ohne-system --kein-start", out _,
+                Environment.UserName == "root" ? "setpriv --bounding-set -dac_override" : null));
+
+            Assert.Equal("alt", File.ReadAllText(Path.Combine(ordner, "HSU-Port.exe")));
+            Assert.True(Directory.Exists(alt));
+        }
+
+        [Fact]
         public void VerweigertWaehrendHsuPortLaeuft()
         {
             // Mono findet einen Prozess nur am Namen seiner Programmdatei.

@@ -18,9 +18,12 @@ namespace HsuPortSetup.Tests
         /// <summary>Das Setup mit eingebettetem HSU-Port.zip.</summary>
         public static readonly string Offline = Path.Combine(Bin, "HSU-Port-Setup.exe");
 
-        public static int Starten(string exe, string argumente, out string fehler)
+        /// <param name="vorweg">Ein Befehl, der mono seinerseits startet (etwa setpriv mit seinen Optionen).</param>
+        public static int Starten(string exe, string argumente, out string fehler, string vorweg = null)
         {
-            var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + argumente)
+            string aufruf = (vorweg == null ? "" : vorweg + " ") + "mono \"" + exe + "\" " + argumente;
+            int leer = aufruf.IndexOf(' ');
+            var info = new ProcessStartInfo(aufruf.Substring(0, leer), aufruf.Substring(leer + 1))
             {
                 UseShellExecute = false,
                 RedirectStandardError = true

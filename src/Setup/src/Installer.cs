@@ -184,6 +184,7 @@ namespace HsuPortSetup {
       Loeschen(alt);
       Directory.CreateDirectory(alt);
       var beiseite = new System.Collections.Generic.List<string>();
+      bool getauscht = false;
       try {
         foreach (string belegt in baender) {
           ThreadStart datei = null, ordner = null;
@@ -191,11 +192,13 @@ namespace HsuPortSetup {
           if (File.Exists(vorhanden)) { MitWiederholung(datei = delegate { File.Move(vorhanden, Path.Combine(alt, belegt)); }); beiseite.Add(belegt); }
           else if (Directory.Exists(vorhanden)) { MitWiederholung(ordner = delegate { Directory.Move(vorhanden, Path.Combine(alt, belegt)); }); beiseite.Add(belegt); }
         }
+        getauscht = true;
         Directory.Move(Path.Combine(quelle, "_internal"), Path.Combine(ziel, "_internal"));
         File.Move(Path.Combine(quelle, Exe), Path.Combine(ziel, Exe));
       } catch (Exception fehler) {
         Protokoll("Austausch fehlgeschlagen, alte Version wird wiederhergestellt: " + fehler);
-        foreach (string neuerStand in new[] { Exe, "_internal" }) Loeschen(Path.Combine(ziel, neuerStand));
+        // Erst wenn alles Alte beiseite ist, kann im Ziel Neues liegen; davor wäre es die vorhandene Version.
+        if (getauscht) foreach (string neuerStand in new[] { Exe, "_internal" }) Loeschen(Path.Combine(ziel, neuerStand));
         foreach (string belegt in beiseite) {
           string herkunft = Path.Combine(alt, belegt), zurueck = Path.Combine(ziel, belegt);
           if (File.Exists(herkunft)) File.Move(herkunft, zurueck); else Directory.Move(herkunft, zurueck);
