@@ -233,14 +233,14 @@ namespace HsuPortSetup
                         }));
                     }));
                 }
-                catch (Abbruch vorher)
+                catch (Abbruch ausnahme)
                 {
-                    fehler = vorher.Message;
+                    fehler = ausnahme.Message;
                 }
-                catch (Exception vorher)
+                catch (Exception ausnahme)
                 {
-                    Installer.Protokoll("FEHLER: " + vorher);
-                    fehler = "Die Installation ist fehlgeschlagen: " + vorher.Message +
+                    Installer.Protokoll("FEHLER: " + ausnahme);
+                    fehler = "Die Installation ist fehlgeschlagen: " + ausnahme.Message +
                              "\r\n\r\nProtokoll: " + Installer.Log;
                 }
                 BeginInvoke(new MethodInvoker(() => { arbeitet = false; SeiteEnde(); }));
@@ -281,7 +281,7 @@ namespace HsuPortSetup
                 if (start.Checked)
                 {
                     try { Installer.Starten(ergebnisOrdner); }
-                    catch (Exception vorher) { Installer.Protokoll("Start: " + vorher.Message); }
+                    catch (Exception ausnahme) { Installer.Protokoll("Start: " + ausnahme.Message); }
                 }
                 beendet = true;
                 Close();

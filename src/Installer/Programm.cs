@@ -32,16 +32,16 @@ namespace HsuPortSetup
                     }
                     return 0;
                 }
-                catch (Abbruch vorher)
+                catch (Abbruch ausnahme)
                 {
-                    Installer.Protokoll("Abbruch: " + vorher.Message);
-                    Console.Error.WriteLine(vorher.Message);
+                    Installer.Protokoll("Abbruch: " + ausnahme.Message);
+                    Console.Error.WriteLine(ausnahme.Message);
                     return 1;
                 }
-                catch (Exception vorher)
+                catch (Exception ausnahme)
                 {
-                    Installer.Protokoll("FEHLER: " + vorher);
-                    Console.Error.WriteLine(vorher.Message);
+                    Installer.Protokoll("FEHLER: " + ausnahme);
+                    Console.Error.WriteLine(ausnahme.Message);
                     return 2;
                 }
             }

@@ -94,12 +94,12 @@ namespace HsuPortSetup {
         if (anfrage.Proxy != null) anfrage.Proxy.Credentials = CredentialCache.DefaultCredentials;
         using (var antwort = (HttpWebResponse)anfrage.GetResponse())
         using (Stream strom = antwort.GetResponseStream())
-        using (FileStream datei2 = File.Create(ziel))
+        using (FileStream zwischendatei = File.Create(ziel))
         using (SHA256 sha256 = SHA256.Create()) {
           var puffer = new byte[65536];
           long gelesen = 0, gemeldet = 0; int n;
           while ((n = strom.Read(puffer, 0, puffer.Length)) > 0) {
-            datei2.Write(puffer, 0, n); sha256.TransformBlock(puffer, 0, n, null, 0);
+            zwischendatei.Write(puffer, 0, n); sha256.TransformBlock(puffer, 0, n, null, 0);
             gelesen += n;
             if (gelesen > bytes) break;
             if (gelesen - gemeldet > (1 << 20) || gelesen == bytes) {
@@ -110,9 +110,9 @@ namespace HsuPortSetup {
           if (gelesen != bytes || Hex(sha256.Hash) != sha) throw new Abbruch("Der Download ist unvollständig oder beschädigt. Bitte versuchen Sie es erneut.");
         }
       }
-      catch (WebException reise) {
-        Protokoll("Download fehlgeschlagen: " + reise); try { File.Delete(ziel); } catch { }
-        throw new Abbruch("Das Programm konnte nicht heruntergeladen werden. Bitte prüfen Sie die Internetverbindung und versuchen Sie es erneut.\r\n\r\n(" + reise.Message + ")");
+      catch (WebException fehler) {
+        Protokoll("Download fehlgeschlagen: " + fehler); try { File.Delete(ziel); } catch { }
+        throw new Abbruch("Das Programm konnte nicht heruntergeladen werden. Bitte prüfen Sie die Internetverbindung und versuchen Sie es erneut.\r\n\r\n(" + fehler.Message + ")");
       }
       catch (Abbruch) { try { File.Delete(ziel); } catch { } throw; }
       // Die Zwischendatei verschwindet, sobald das Paket geschlossen wird.
@@ -136,15 +136,15 @@ namespace HsuPortSetup {
       // In einen leeren Nebenordner entpacken – alles noch unverändert, falls der Vorgang scheitert.
       string neu = Path.Combine(ziel, "_setup-neu");
       Loeschen(neu);
-      string vorbei = Path.GetFullPath(neu) + Path.DirectorySeparatorChar;
+      string anfang = Path.GetFullPath(neu) + Path.DirectorySeparatorChar;
       using (Stream paket = Paket(melde))
       using (var archiv = new ZipArchive(paket, ZipArchiveMode.Read)) {
         int i = 0, gesamt = archiv.Entries.Count;
         foreach (ZipArchiveEntry eintrag in archiv.Entries) {
           string abs = Path.GetFullPath(Path.Combine(neu, eintrag.FullName));
-          if (!abs.StartsWith(vorbei, StringComparison.OrdinalIgnoreCase)) throw new Abbruch("Das Programmpaket ist ungültig. Bitte laden Sie das Setup erneut herunter.");
+          if (!abs.StartsWith(anfang, StringComparison.OrdinalIgnoreCase)) throw new Abbruch("Das Programmpaket ist ungültig. Bitte laden Sie das Setup erneut herunter.");
           if (eintrag.FullName.EndsWith("/") || eintrag.FullName.EndsWith("\\")) Directory.CreateDirectory(abs);
-          else { Directory.CreateDirectory(Path.GetDirectoryName(abs)); using (Stream a = eintrag.Open()) using (FileStream x = File.Create(abs)) a.CopyTo(x); }
+          else { Directory.CreateDirectory(Path.GetDirectoryName(abs)); using (Stream inhalt = eintrag.Open()) using (FileStream datei = File.Create(abs)) inhalt.CopyTo(datei); }
           i++; if (i % 40 == 0 || i == gesamt) melde(0.45 + 0.35 * i / gesamt, "Dateien werden entpackt …");
         }
       }
@@ -179,18 +179,18 @@ namespace HsuPortSetup {
     /// <c>_vorherige-version</c>. Scheitert ein Schritt, kommt die vorhandene Version zurück.
     /// </summary>
     static void Austauschen(string quelle, string ziel) {
-      string[] baender = { Exe, "_internal" };
+      string[] teile = { Exe, "_internal" };
       string alt = Path.Combine(ziel, Alt);
       Loeschen(alt);
       Directory.CreateDirectory(alt);
       var beiseite = new System.Collections.Generic.List<string>();
       bool getauscht = false;
       try {
-        foreach (string belegt in baender) {
+        foreach (string teil in teile) {
           ThreadStart datei = null, ordner = null;
-          string vorhanden = Path.Combine(ziel, belegt);
-          if (File.Exists(vorhanden)) { MitWiederholung(datei = delegate { File.Move(vorhanden, Path.Combine(alt, belegt)); }); beiseite.Add(belegt); }
-          else if (Directory.Exists(vorhanden)) { MitWiederholung(ordner = delegate { Directory.Move(vorhanden, Path.Combine(alt, belegt)); }); beiseite.Add(belegt); }
+          string vorhanden = Path.Combine(ziel, teil);
+          if (File.Exists(vorhanden)) { MitWiederholung(datei = delegate { File.Move(vorhanden, Path.Combine(alt, teil)); }); beiseite.Add(teil); }
+          else if (Directory.Exists(vorhanden)) { MitWiederholung(ordner = delegate { Directory.Move(vorhanden, Path.Combine(alt, teil)); }); beiseite.Add(teil); }
         }
         getauscht = true;
         Directory.Move(Path.Combine(quelle, "_internal"), Path.Combine(ziel, "_internal"));
@@ -199,8 +199,8 @@ namespace HsuPortSetup {
         Protokoll("Austausch fehlgeschlagen, alte Version wird wiederhergestellt: " + fehler);
         // Erst wenn alles Alte beiseite ist, kann im Ziel Neues liegen; davor wäre es die vorhandene Version.
         if (getauscht) foreach (string neuerStand in new[] { Exe, "_internal" }) Loeschen(Path.Combine(ziel, neuerStand));
-        foreach (string belegt in beiseite) {
-          string herkunft = Path.Combine(alt, belegt), zurueck = Path.Combine(ziel, belegt);
+        foreach (string teil in beiseite) {
+          string herkunft = Path.Combine(alt, teil), zurueck = Path.Combine(ziel, teil);
           if (File.Exists(herkunft)) File.Move(herkunft, zurueck); else Directory.Move(herkunft, zurueck);
         }
         throw;
@@ -231,16 +231,16 @@ namespace HsuPortSetup {
       Type typ = Type.GetTypeFromProgID("WScript.Shell");
       object shell = Activator.CreateInstance(typ);
       try {
-        object anlegen = typ.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { link });
-        Type t = anlegen.GetType();
+        object verknuepfung = typ.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { link });
+        Type t = verknuepfung.GetType();
         string exe = Path.Combine(ordner, Exe);
-        t.InvokeMember("TargetPath", BindingFlags.SetProperty, null, anlegen, new object[] { exe });
-        t.InvokeMember("Arguments", BindingFlags.SetProperty, null, anlegen, new object[] { "" });
-        t.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, anlegen, new object[] { ordner });
-        t.InvokeMember("IconLocation", BindingFlags.SetProperty, null, anlegen, new object[] { exe + ",0" });
-        t.InvokeMember("Description", BindingFlags.SetProperty, null, anlegen, new object[] { "HSU-Port – Verwaltung für den Herkunftssprachlichen Unterricht" });
-        t.InvokeMember("Save", BindingFlags.InvokeMethod, null, anlegen, null);
-        Marshal.FinalReleaseComObject(anlegen);
+        t.InvokeMember("TargetPath", BindingFlags.SetProperty, null, verknuepfung, new object[] { exe });
+        t.InvokeMember("Arguments", BindingFlags.SetProperty, null, verknuepfung, new object[] { "" });
+        t.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, verknuepfung, new object[] { ordner });
+        t.InvokeMember("IconLocation", BindingFlags.SetProperty, null, verknuepfung, new object[] { exe + ",0" });
+        t.InvokeMember("Description", BindingFlags.SetProperty, null, verknuepfung, new object[] { "HSU-Port – Verwaltung für den Herkunftssprachlichen Unterricht" });
+        t.InvokeMember("Save", BindingFlags.InvokeMethod, null, verknuepfung, null);
+        Marshal.FinalReleaseComObject(verknuepfung);
       } finally { Marshal.FinalReleaseComObject(shell); }
     }
 
