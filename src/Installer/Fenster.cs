@@ -224,14 +224,14 @@ namespace HsuPortSetup
             {
                 try
                 {
-                    ergebnisOrdner = Installer.Installieren(ziel, dk, true, new Installer.Melder((anteil, text) =>
+                    ergebnisOrdner = Installer.Installieren(ziel, dk, true, (anteil, text) =>
                     {
                         BeginInvoke(new MethodInvoker(() =>
                         {
                             balken.Value = (int)(anteil * 1000);
                             status.Text = text;
                         }));
-                    }));
+                    });
                 }
                 catch (Abbruch ausnahme)
                 {

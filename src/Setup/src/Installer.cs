@@ -86,13 +86,13 @@ namespace HsuPortSetup {
       string ziel = Path.Combine(Path.GetTempPath(), "HSU-Port-Setup-" + datei + ".part");
       Protokoll("Download " + url);
       try {
-        try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | (SecurityProtocolType)12288; }
+        try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
         catch (NotSupportedException) { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; }
         var anfrage = (HttpWebRequest)WebRequest.Create(url);
         anfrage.UserAgent = "HSU-Port-Setup/" + Version;
         anfrage.Timeout = 30000; anfrage.ReadWriteTimeout = 60000;
         if (anfrage.Proxy != null) anfrage.Proxy.Credentials = CredentialCache.DefaultCredentials;
-        using (var antwort = (HttpWebResponse)anfrage.GetResponse())
+        using (var antwort = anfrage.GetResponse())
         using (Stream strom = antwort.GetResponseStream())
         using (FileStream zwischendatei = File.Create(ziel))
         using (SHA256 sha256 = SHA256.Create()) {
@@ -187,10 +187,9 @@ namespace HsuPortSetup {
       bool getauscht = false;
       try {
         foreach (string teil in teile) {
-          ThreadStart datei = null, ordner = null;
           string vorhanden = Path.Combine(ziel, teil);
-          if (File.Exists(vorhanden)) { MitWiederholung(datei = delegate { File.Move(vorhanden, Path.Combine(alt, teil)); }); beiseite.Add(teil); }
-          else if (Directory.Exists(vorhanden)) { MitWiederholung(ordner = delegate { Directory.Move(vorhanden, Path.Combine(alt, teil)); }); beiseite.Add(teil); }
+          if (File.Exists(vorhanden)) { MitWiederholung(delegate { File.Move(vorhanden, Path.Combine(alt, teil)); }); beiseite.Add(teil); }
+          else if (Directory.Exists(vorhanden)) { MitWiederholung(delegate { Directory.Move(vorhanden, Path.Combine(alt, teil)); }); beiseite.Add(teil); }
         }
         getauscht = true;
         Directory.Move(Path.Combine(quelle, "_internal"), Path.Combine(ziel, "_internal"));
@@ -213,8 +212,8 @@ namespace HsuPortSetup {
     static void MitWiederholung(ThreadStart aktion) {
       for (int versuch = 0; ; versuch++) {
         try { aktion(); return; }
-        catch (IOException) { if (versuch >= 30) throw; System.Threading.Thread.Sleep(1000); }
-        catch (UnauthorizedAccessException) { if (versuch >= 30) throw; System.Threading.Thread.Sleep(1000); }
+        catch (IOException) { if (versuch >= 30) throw; Thread.Sleep(1000); }
+        catch (UnauthorizedAccessException) { if (versuch >= 30) throw; Thread.Sleep(1000); }
       }
     }
 
