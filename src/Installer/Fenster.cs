@@ -228,7 +228,7 @@ namespace HsuPortSetup
                     {
                         BeginInvoke(new MethodInvoker(() =>
                         {
-                            balken.Value = (int)(anteil * 1000);
+                            balken.Value = (int)(anteil * balken.Maximum);
                             status.Text = text;
                         }));
                     });
