@@ -197,7 +197,7 @@ namespace HsuPortSetup {
       } catch (Exception fehler) {
         Protokoll("Austausch fehlgeschlagen, alte Version wird wiederhergestellt: " + fehler);
         // Erst wenn alles Alte beiseite ist, kann im Ziel Neues liegen; davor wäre es die vorhandene Version.
-        if (getauscht) foreach (string neuerStand in new[] { Exe, "_internal" }) Loeschen(Path.Combine(ziel, neuerStand));
+        if (getauscht) foreach (string neuerStand in teile) Loeschen(Path.Combine(ziel, neuerStand));
         foreach (string teil in beiseite) {
           string herkunft = Path.Combine(alt, teil), zurueck = Path.Combine(ziel, teil);
           if (File.Exists(herkunft)) File.Move(herkunft, zurueck); else Directory.Move(herkunft, zurueck);
